@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SelreNex
+{
+    public partial class App : Application
+    {
+    }
+}
