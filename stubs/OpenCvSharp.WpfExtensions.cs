@@ -1,5 +1,6 @@
 // Stand-in for the OpenCvSharp4.WpfExtensions package, which NuGet does not serve here. It holds
-// only the one extension method the app calls: a copy of a Mat's 8-bit pixels into a BitmapSource.
+// only the one extension method the app calls: a copy of an 8-bit BGRA Mat's pixels into a
+// BitmapSource, the only kind of Mat that ExtractAndFixSealWindow.ProcessSeal makes.
 using System;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -10,21 +11,13 @@ namespace OpenCvSharp.WpfExtensions
     {
         public static BitmapSource ToBitmapSource(this Mat src)
         {
-            if (src.Depth() != MatType.CV_8U)
+            if (src.Type() != MatType.CV_8UC4)
             {
-                throw new ArgumentException("Only 8-bit images are supported.", nameof(src));
+                throw new ArgumentException("Only 8-bit BGRA images are supported.", nameof(src));
             }
 
-            var format = src.Channels() switch
-            {
-                1 => PixelFormats.Gray8,
-                3 => PixelFormats.Bgr24,
-                4 => PixelFormats.Bgra32,
-                _ => throw new ArgumentException("Only 1, 3 or 4 channels are supported.", nameof(src))
-            };
-
             var stride = (int)src.Step();
-            return BitmapSource.Create(src.Width, src.Height, 96, 96, format, null, src.Data, stride * src.Height, stride);
+            return BitmapSource.Create(src.Width, src.Height, 96, 96, PixelFormats.Bgra32, null, src.Data, stride * src.Height, stride);
         }
     }
 }

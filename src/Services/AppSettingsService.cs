@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Text.Json;
 using SelreNex.Models;
@@ -11,7 +10,7 @@ namespace SelreNex.Services
     public static class AppSettingsService
     {
         public static string SettingsFilePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelreNex", "settings.json");
+            Path.GetDirectoryName(SealRepository.DatabaseFilePath)!, "settings.json");
 
         /// <summary>
         /// A missing file gives the defaults set in AppSettings.
