@@ -96,7 +96,10 @@ public partial class ExtractAndFixSealWindow : System.Windows.Window
                 using var resultMat = ProcessSeal(input, sensitivity, repair);
                 if (resultMat != null && !resultMat.Empty())
                 {
-                    Cv2.ImWrite(output, resultMat);
+                    if (!Cv2.ImWrite(output, resultMat))
+                    {
+                        throw new Exception("印鑑画像の保存に失敗しました。");
+                    }
                 }
                 else
                 {
@@ -270,9 +273,9 @@ public partial class ExtractAndFixSealWindow : System.Windows.Window
         }
         else
         {
-            // With no contour found, a 10×10 transparent image is returned rather than null. The
-            // caller's empty check passes and a blank PNG is saved.
-            outputMat = new Mat(10, 10, MatType.CV_8UC4, new Scalar(0, 0, 0, 0));
+            // With no contour found, null is returned, so the caller reports the extraction error
+            // and saves nothing.
+            outputMat = null;
         }
 
         return outputMat;
