@@ -343,6 +343,7 @@ namespace SelreNex.Views
                 var textBlock = new TextBlock
                 {
                     Text = _config.Text[i].ToString(),
+                    FontFamily = new FontFamily(_config.FontFamilyName),
                     FontSize = fontSize * 0.8,
                     FontWeight = FontWeights.Bold,
                     Foreground = Brushes.Red,
@@ -549,6 +550,17 @@ namespace SelreNex.Views
             if (filename.ToLower().EndsWith(".jpg") || filename.ToLower().EndsWith(".jpeg"))
             {
                 encoder = new JpegBitmapEncoder();
+                // JPEG keeps no alpha, so the render is laid on white first. Its transparent
+                // pixels would otherwise turn black.
+                var whiteBackground = new DrawingVisual();
+                using (var context = whiteBackground.RenderOpen())
+                {
+                    var bounds = new Rect(0, 0, renderBitmap.Width, renderBitmap.Height);
+                    context.DrawRectangle(Brushes.White, null, bounds);
+                    context.DrawImage(renderBitmap, bounds);
+                }
+                renderBitmap = new RenderTargetBitmap(renderBitmap.PixelWidth, renderBitmap.PixelHeight, 96, 96, PixelFormats.Pbgra32);
+                renderBitmap.Render(whiteBackground);
             }
             else
             {
