@@ -86,19 +86,26 @@ namespace SelreNex.Views
 
             private static BitmapImage? LoadPreview(string path)
             {
-                // A missing image gives a null preview, so the frame shows empty instead of
-                // failing while the gallery loads.
+                // A missing or unreadable image gives a null preview, so the frame shows empty
+                // instead of failing while the gallery loads.
                 if (!File.Exists(path)) return null;
 
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                // OnLoad decodes the whole file during EndInit, so the image file is not kept
-                // open. Freeze then makes the bitmap read-only and usable from any thread.
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.UriSource = new Uri(path, UriKind.Absolute);
-                bitmap.EndInit();
-                bitmap.Freeze();
-                return bitmap;
+                try
+                {
+                    var bitmap = new BitmapImage();
+                    bitmap.BeginInit();
+                    // OnLoad decodes the whole file during EndInit, so the image file is not kept
+                    // open. Freeze then makes the bitmap read-only and usable from any thread.
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                    bitmap.UriSource = new Uri(path, UriKind.Absolute);
+                    bitmap.EndInit();
+                    bitmap.Freeze();
+                    return bitmap;
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
             }
 
             private static string GetShapeText(string shape)
