@@ -57,14 +57,15 @@ namespace SelreNex.Views
                 return;
             }
 
-            // Here double.TryParse uses the current culture. Zero and negative sizes are rejected.
-            if (!double.TryParse(ExcelSealWidthTextBox.Text, out var sealWidth) || sealWidth <= 0)
+            // Parsed with the invariant culture, as the boxes are filled, so "." is always the
+            // decimal point. Zero and negative sizes are rejected.
+            if (!double.TryParse(ExcelSealWidthTextBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var sealWidth) || sealWidth <= 0)
             {
                 MessageBox.Show(this, "Excel印章の幅には 0 より大きい数値を入力してください。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            if (!double.TryParse(ExcelSealHeightTextBox.Text, out var sealHeight) || sealHeight <= 0)
+            if (!double.TryParse(ExcelSealHeightTextBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var sealHeight) || sealHeight <= 0)
             {
                 MessageBox.Show(this, "Excel印章の高さには 0 より大きい数値を入力してください。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
