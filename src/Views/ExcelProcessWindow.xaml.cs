@@ -348,7 +348,7 @@ public partial class ExcelProcessWindow : Window
         double topMargin = GetPageSetupMetric(worksheet, "TopMargin");
         double bottomMargin = GetPageSetupMetric(worksheet, "BottomMargin");
 
-        // Scales preview pixels back to PDF page units. For example, a 595-unit-wide page rendered
+        // Scales preview pixels back to page points. For example, a 595-unit-wide page rendered
         // 1190 pixels wide halves every preview offset, so x=400 becomes 200.
         double pdfPageX = previewX * (_previewPageWidth / _previewImageWidth);
         double pdfPageY = previewY * (_previewPageHeight / _previewImageHeight);
@@ -823,13 +823,18 @@ public partial class ExcelProcessWindow : Window
                 File.Copy(tempPdfPath, _previewPdfPath, true);
 
                 StorageFile pdfFile = await StorageFile.GetFileFromPathAsync(tempPdfPath);
-                Windows.Data.Pdf.PdfDocument pdfDocument = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(pdfFile);
+                // Loaded from a stream that closes at the end of this block, so the document does
+                // not keep tempPdfPath open and the finally block can delete it.
+                using IRandomAccessStreamWithContentType pdfStream = await pdfFile.OpenReadAsync();
+                Windows.Data.Pdf.PdfDocument pdfDocument = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(pdfStream);
 
                 if (pdfDocument.PageCount > 0)
                 {
                     Windows.Data.Pdf.PdfPage pdfPage = pdfDocument.GetPage(0);
-                    _previewPageWidth = pdfPage.Size.Width;
-                    _previewPageHeight = pdfPage.Size.Height;
+                    // Size is in device-independent pixels (1/96 inch). It is kept in points, the
+                    // unit of Excel's page margins.
+                    _previewPageWidth = pdfPage.Size.Width * 0.75;
+                    _previewPageHeight = pdfPage.Size.Height * 0.75;
 
                     using var ms = new InMemoryRandomAccessStream();
                     var options = new PdfPageRenderOptions
@@ -1169,10 +1174,18 @@ public partial class ExcelProcessWindow : Window
         }
 
         var bitmapImage = new BitmapImage();
-        bitmapImage.BeginInit();
-        bitmapImage.UriSource = new Uri(_sealImagePath, UriKind.Absolute);
-        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-        bitmapImage.EndInit();
+        try
+        {
+            bitmapImage.BeginInit();
+            bitmapImage.UriSource = new Uri(_sealImagePath, UriKind.Absolute);
+            bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+            bitmapImage.EndInit();
+        }
+        catch (Exception)
+        {
+            MessageBox.Show(this, "印章画像を読み込めませんでした。", "エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
 
         SealImage.Source = bitmapImage;
         // The seal is placed at a fixed starting offset and then dragged. The save step uses
