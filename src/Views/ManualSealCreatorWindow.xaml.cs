@@ -352,8 +352,7 @@ namespace SelreNex.Views
 
                 // Adding 90° turns each glyph so its top faces outward. The first character, at
                 // -90°, gets no rotation.
-                var rotateTransform = new RotateTransform(angle + 90);
-                textBlock.RenderTransform = rotateTransform;
+                textBlock.RenderTransform = new RotateTransform(angle + 90);
 
                 // 円周上の位置計算
                 var x = _config.Size / 2 + radius * Math.Cos(radians) - fontSize * 0.4;

@@ -172,11 +172,9 @@ namespace SelreNex.Views
             // Only the "Asc" tag sorts oldest first. Any other tag, or no selection, sorts newest
             // first.
             var ascending = (SortOrderComboBox?.SelectedItem as ComboBoxItem)?.Tag?.ToString() == "Asc";
-            var items = SealRepository.GetAll(ascending)
+            _allItems = SealRepository.GetAll(ascending)
                 .Select(x => new SealGalleryItemViewModel(x))
                 .ToList();
-
-            _allItems = items;
             ApplyFilter();
         }
 
