@@ -249,6 +249,8 @@ public partial class ExtractAndFixSealWindow : System.Windows.Window
         // 3. 輪郭抽出
         Cv2.FindContours(repairedMask, out var contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
+        // Stays null when no contour is found, so the caller reports the extraction error and
+        // saves nothing.
         Mat? outputMat = null;
         if (contours.Length > 0)
         {
@@ -270,12 +272,6 @@ public partial class ExtractAndFixSealWindow : System.Windows.Window
                         }
                     }
                 }
-        }
-        else
-        {
-            // With no contour found, null is returned, so the caller reports the extraction error
-            // and saves nothing.
-            outputMat = null;
         }
 
         return outputMat;
